@@ -9,7 +9,6 @@
 using System;
 using System.Threading;
 using System.Windows;
-using PelviMex.Core.Abstractions;
 using PelviMex.Core.Licensing;
 using PelviMex.Core.Scanners;
 using PelviMex.Core.SystemUtil;

@@ -284,27 +284,27 @@ namespace PelviMex.UI
 
             // ===== Views =====
             _dashboardView = new DashboardView(
-                triggerFullScan: TriggerFullScan,
-                exportHtml: ExportHtmlReport,
-                navigateTo: NavigateTo,
-                triggerOneClickFix: ExecuteOneClickSafeFix);
+                onRescan: TriggerFullScan,
+                onExportHtml: ExportHtmlReport,
+                onNavigate: NavigateTo,
+                onOneClickSafeFix: ExecuteOneClickSafeFix);
             // Each view receives method references rather than this window. TriggerFullScan serves
             // as both the dashboard scan and the cleaner/optimizer rescan, so all three pages
             // share one report.
             _cleanerView = new CleanerView(
-                cleanJunk: ExecuteCleanJunk,
-                rescan: TriggerFullScan);
+                onCleanSelected: ExecuteCleanJunk,
+                onRescan: TriggerFullScan);
             _optimizerView = new OptimizerView(
                 executeOptimizations: ExecuteOptimizations,
                 rescan: TriggerFullScan);
             _deepRepairView = new DeepRepairView(
-                executeDeepRepair: ExecuteDeepRepair);
+                onRunRepairAction: ExecuteDeepRepair);
             _restoreView = new RestoreView(
                 restoreSnapshot: ExecuteRestoreSnapshot,
                 refreshSnapshots: RefreshSnapshots,
                 createRestorePoint: ExecuteCreateSystemRestorePoint);
             _aboutView = new AboutView(
-                openActivation: () => PromptActivation(),
+                onRequestActivate: () => PromptActivation(),
                 onLicenseChanged: RefreshLicenseUi);
 
             // Applies the current licence tier to the badge and every view before the first page
@@ -736,7 +736,7 @@ namespace PelviMex.UI
             if (plan.TotalFixCount == 0 && plan.TotalJunkCategoryCount == 0)
             {
                 _dashboardView.ShowOneClickFixNotice(
-                    "🎉 您的系統核心設定與暫存狀態良好，無需進行全套修復！若需即時釋放記憶體，可直接點擊「一鍵釋放記憶體」。", isError: false);
+                    "🎉 您的系統核心設定與暫存狀態良好，無需進行全套修復！若需即時釋放記憶體，可直接點擊「一鍵釋放記憶體」。", isWarning: false);
                 return;
             }
 
@@ -839,12 +839,12 @@ namespace PelviMex.UI
                     // cleared on every path.
                     if (adminResp is null)
                     {
-                        _dashboardView.ShowOneClickFixNotice("系統管理員提權作業未回傳有效結果，已安全中止（未變更個人項目）。", isError: true);
+                        _dashboardView.ShowOneClickFixNotice("系統管理員提權作業未回傳有效結果，已安全中止（未變更個人項目）。", isWarning: true);
                         return;
                     }
                     if (adminResp.CancelledByUser)
                     {
-                        _dashboardView.ShowOneClickFixNotice(adminResp.Message, isError: false);
+                        _dashboardView.ShowOneClickFixNotice(adminResp.Message, isWarning: false);
                         return;
                     }
                     // Counts any applied optimization, any junk result or any success-marked log
@@ -858,7 +858,7 @@ namespace PelviMex.UI
                     // summary and rescan reflect what happened.
                     if (!adminResp.Success && string.IsNullOrEmpty(adminResp.SnapshotId) && !adminMutationHappened)
                     {
-                        _dashboardView.ShowOneClickFixNotice("系統級安全修復已中止：" + adminResp.Message, isError: true);
+                        _dashboardView.ShowOneClickFixNotice("系統級安全修復已中止：" + adminResp.Message, isWarning: true);
                         return;
                     }
 
@@ -1004,7 +1004,7 @@ namespace PelviMex.UI
             {
                 // Errors are shown in the dashboard's notice area instead of a message box. The
                 // finally block still clears the busy state.
-                _dashboardView.ShowOneClickFixNotice("一鍵安全全套修復過程發生錯誤：" + ex.Message, isError: true);
+                _dashboardView.ShowOneClickFixNotice("一鍵安全全套修復過程發生錯誤：" + ex.Message, isWarning: true);
             }
             finally
             {

@@ -285,7 +285,7 @@ namespace PelviMex.Core.Engine
                     res.Success = ok;
                     res.BytesFreed = 0;
                     res.FilesDeleted = ok ? 1 : 0;
-                    res.Message = ok ? "已成功刷新 Windows DNS 解析快取（秒解網頁打不開與舊 IP 連線異常）" : "DNS 解析快取已重置完成";
+                    res.Message = ok ? "已成功刷新 Windows DNS 解析快取（秒解網頁打不開與舊 IP 連線異常）" : "DNS 解析快取刷新失敗，請稍後再試或重新開機";
                     results.Add(res);
                     continue;
                 }

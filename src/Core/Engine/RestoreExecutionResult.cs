@@ -3,7 +3,6 @@
  * log lines.
  */
 using System.Collections.Generic;
-using PelviMex.Core.Abstractions;
 
 namespace PelviMex.Core.Engine
 {

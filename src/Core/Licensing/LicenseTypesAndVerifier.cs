@@ -19,6 +19,18 @@ namespace PelviMex.Core.Licensing
     }
 
     /// <summary>
+    /// 付費功能；LicenseService.IsFeatureAllowed 依授權等級判定是否開放。
+    /// </summary>
+    public enum LicenseFeature
+    {
+        OneClickOptimize,
+        DeepJunkClean,
+        DeepRepair,
+        BackupRestore,
+        TechnicianShopBranding
+    }
+
+    /// <summary>
     /// 線上金鑰驗證結果。
     /// </summary>
     public class OnlineLicenseVerificationResult

@@ -18,6 +18,15 @@ namespace PelviMex.Core.Safety
         public static WhitelistMatchResult NotProtected() => new WhitelistMatchResult { IsProtected = false };
     }
 
+    // ── 白名單比對策略（TaiwanSafeWhitelist.Check 依此比對）──
+    internal enum WhitelistMatchMode
+    {
+        Exact,
+        Substring,
+        TokenBoundary,
+        TokenBoundaryNameOnly
+    }
+
     // ── 單一白名單項目 ──
     internal class WhitelistEntry
     {
