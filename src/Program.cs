@@ -96,6 +96,16 @@ namespace PelviMex
                 }
             }
 
+            return RunWindow();
+        }
+
+        /// <summary>
+        /// The window part of Main, kept in a method of its own: Mono compiles a whole method at
+        /// once, so the WPF types named here would stop the command-line modes from starting
+        /// where WPF is missing.
+        /// </summary>
+        private static int RunWindow()
+        {
             bool createdNew;
             // The mutex is owned only when createdNew is true. The Local\ prefix limits it to the
             // current logon session, so a second launch in the same session finds it already

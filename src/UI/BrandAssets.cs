@@ -40,7 +40,9 @@ namespace PelviMex.UI
         private static byte[] _cachedPngBytes;
         private static string _cachedDataUri;
         private static bool _imageLoaded;
-        private static BitmapImage _cachedLogoImage;
+        // Typed object, not BitmapImage: a static field of a WPF type would keep this class from
+        // loading where WPF is missing, and with it the logo bytes that the HTML report needs.
+        private static object _cachedLogoImage;
 
         /// <summary>
         /// 嵌入 EXE 內的圓盒 Logo 原始 PNG bytes（只讀取一次並快取）。
@@ -111,7 +113,7 @@ namespace PelviMex.UI
         {
             lock (CacheLock)
             {
-                if (_imageLoaded) return _cachedLogoImage;
+                if (_imageLoaded) return (BitmapImage)_cachedLogoImage;
                 _imageLoaded = true;
                 try
                 {
@@ -138,7 +140,7 @@ namespace PelviMex.UI
                 {
                     _cachedLogoImage = null;
                 }
-                return _cachedLogoImage;
+                return (BitmapImage)_cachedLogoImage;
             }
         }
 
