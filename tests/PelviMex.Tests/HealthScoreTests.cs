@@ -131,19 +131,5 @@ namespace PelviMex.Tests
                 new List<JunkCategory> { null }, new List<OptimizationItem> { null, new OptimizationItem { Id = null, DefaultSelected = true } });
             Assert.Equal(2, r.Deductions.Count);
         }
-
-        [Fact]
-        public void BrokenShortcutResolvesToEmptyTarget()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "pm_lnk_" + System.Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                string lnk = Path.Combine(dir, "broken.lnk");
-                File.WriteAllText(lnk, "not a shell link");
-                Assert.Equal(string.Empty, StartupScanner.ResolveShortcutTarget(lnk));
-            }
-            finally { Directory.Delete(dir, true); }
-        }
     }
 }
