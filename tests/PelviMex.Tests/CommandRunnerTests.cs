@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using PelviMex.Core.Engine;
-using PelviMex.Core.Safety;
 using PelviMex.Core.SystemUtil;
 using Xunit;
 
@@ -64,7 +63,7 @@ namespace PelviMex.Tests
             Assert.Contains(lines, l => l.Contains("did not find any integrity violations"));
         }
 
-        [NeedsFileAttributesFact]
+        [Fact]
         public void ChkdskScan_RunsToItsVerdict_WithTheToolLinesStreamed()
         {
             UseStandIns();
@@ -134,22 +133,6 @@ namespace PelviMex.Tests
         {
             UseOwnWindows("powercfg.exe", script);
             Assert.Equal(expected, CommandRunner.QueryPcieAspmAcValue());
-        }
-    }
-
-    /// <summary>
-    /// Runs the test only where SafePathGuard can read file attributes, which under Mono needs the
-    /// kernel32 stand-in; without it every path counts as a reparse point and LocateChkdskTool
-    /// refuses chkdsk.exe.
-    /// </summary>
-    public sealed class NeedsFileAttributesFactAttribute : FactAttribute
-    {
-        public NeedsFileAttributesFactAttribute()
-        {
-            if (SafePathGuard.IsReparsePoint(typeof(NeedsFileAttributesFactAttribute).Assembly.Location))
-            {
-                Skip = "SafePathGuard cannot read file attributes (kernel32 stand-in not loaded), so chkdsk.exe is never located.";
-            }
         }
     }
 }
