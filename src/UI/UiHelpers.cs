@@ -113,6 +113,57 @@ namespace PelviMex.UI
         }
 
         /// <summary>
+        /// Turns a PRO badge made by CreateBadge green ("✓ 已解鎖") for a paid licence and amber
+        /// ("PRO 專業版") otherwise. If the badge's child is not a TextBlock, only its background
+        /// changes.
+        /// </summary>
+        public static void SetProBadgeState(Border badge, bool isPro)
+        {
+            badge.Background = isPro ? GreenSoft : AmberSoft;
+            if (badge.Child is TextBlock tb)
+            {
+                tb.Text = isPro ? "✓ 已解鎖" : "PRO 專業版";
+                tb.Foreground = isPro ? Green : Amber;
+            }
+        }
+
+        /// <summary>
+        /// A result banner, collapsed until ShowFeedbackBanner fills and shows it.
+        /// </summary>
+        public static Border CreateFeedbackBanner()
+        {
+            return new Border
+            {
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(10),
+                Padding = new Thickness(14, 10, 14, 10),
+                Margin = new Thickness(0, 0, 0, 14),
+                Visibility = Visibility.Collapsed,
+                Child = new TextBlock
+                {
+                    FontFamily = MainFont,
+                    FontSize = 13.5,
+                    FontWeight = FontWeights.SemiBold,
+                    TextWrapping = TextWrapping.Wrap
+                }
+            };
+        }
+
+        /// <summary>
+        /// Shows a banner made by CreateFeedbackBanner with the message, green on success and amber
+        /// otherwise.
+        /// </summary>
+        public static void ShowFeedbackBanner(Border banner, string message, bool isSuccess)
+        {
+            var text = (TextBlock)banner.Child;
+            text.Text = message ?? string.Empty;
+            text.Foreground = isSuccess ? Green : BrushFromHex("#92400E");
+            banner.Background = isSuccess ? GreenSoft : AmberSoft;
+            banner.BorderBrush = isSuccess ? Green : Amber;
+            banner.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
         /// The 12-unit bottom margin spaces the header from the first content element below it.
         /// </summary>
         public static TextBlock CreateSectionHeader(string title)

@@ -31,7 +31,6 @@ namespace PelviMex.UI.Views
         private readonly ScrollViewer _scrollViewer;
         private readonly StackPanel _listPanel;
         private readonly Border _feedbackBanner;
-        private readonly TextBlock _feedbackText;
         private readonly Border _proBadge;
         private readonly Button _refreshBtn;
         private readonly Button _restorePointBtn;
@@ -95,22 +94,7 @@ namespace PelviMex.UI.Views
             panel.Children.Add(UiHelpers.CreateCard(header, new Thickness(0, 0, 0, 14)));
 
             // ====================== 執行結果橫幅（預設隱藏） ======================
-            _feedbackText = new TextBlock
-            {
-                FontFamily = UiHelpers.MainFont,
-                FontSize = 13.5,
-                FontWeight = FontWeights.SemiBold,
-                TextWrapping = TextWrapping.Wrap
-            };
-            _feedbackBanner = new Border
-            {
-                BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(10),
-                Padding = new Thickness(14, 10, 14, 10),
-                Margin = new Thickness(0, 0, 0, 14),
-                Visibility = Visibility.Collapsed,
-                Child = _feedbackText
-            };
+            _feedbackBanner = UiHelpers.CreateFeedbackBanner();
             panel.Children.Add(_feedbackBanner);
 
             // ====================== Windows 系統還原點（PRO） ======================
@@ -296,12 +280,7 @@ namespace PelviMex.UI.Views
         /// </summary>
         public void UpdateLicenseState(bool isPro)
         {
-            _proBadge.Background = isPro ? UiHelpers.GreenSoft : UiHelpers.AmberSoft;
-            if (_proBadge.Child is TextBlock tb)
-            {
-                tb.Text = isPro ? "✓ 已解鎖" : "PRO 專業版";
-                tb.Foreground = isPro ? UiHelpers.Green : UiHelpers.Amber;
-            }
+            UiHelpers.SetProBadgeState(_proBadge, isPro);
         }
 
         /// <summary>
@@ -331,11 +310,7 @@ namespace PelviMex.UI.Views
         /// </summary>
         public void ShowFeedback(string message, bool isSuccess)
         {
-            _feedbackText.Text = message ?? string.Empty;
-            _feedbackText.Foreground = isSuccess ? UiHelpers.Green : UiHelpers.BrushFromHex("#92400E");
-            _feedbackBanner.Background = isSuccess ? UiHelpers.GreenSoft : UiHelpers.AmberSoft;
-            _feedbackBanner.BorderBrush = isSuccess ? UiHelpers.Green : UiHelpers.Amber;
-            _feedbackBanner.Visibility = Visibility.Visible;
+            UiHelpers.ShowFeedbackBanner(_feedbackBanner, message, isSuccess);
             _scrollViewer.ScrollToTop();
         }
     }
