@@ -1343,7 +1343,7 @@ namespace PelviMex.Core.Engine
             // DelayedAutostart. Only when it returns false are Start, and DelayedAutostart if
             // captured, written under the service key; a missing key there writes nothing and
             // raises no error.
-            if (!PelviMex.Core.SystemUtil.NativeMethods.TrySetServiceStartConfig(serviceName, val, rec.OriginalDelayedAutostart))
+            if (!NativeMethods.TrySetServiceStartConfig(serviceName, val, rec.OriginalDelayedAutostart))
             {
                 string keyPath = "SYSTEM\\CurrentControlSet\\Services\\" + serviceName;
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath, true))

@@ -676,7 +676,28 @@ namespace PelviMex.UI.Views
 
             for (int i = 0; i < _proBadges.Count; i++)
             {
-                UiHelpers.SetProBadgeState(_proBadges[i], isPro);
+                var badge = _proBadges[i];
+                // Badges come from UiHelpers.CreateBadge; if a badge's child is not a TextBlock,
+                // tb is null and only its background changes.
+                var tb = badge.Child as TextBlock;
+                if (isPro)
+                {
+                    badge.Background = UiHelpers.GreenSoft;
+                    if (tb != null)
+                    {
+                        tb.Text = "✓ 已解鎖";
+                        tb.Foreground = UiHelpers.Green;
+                    }
+                }
+                else
+                {
+                    badge.Background = UiHelpers.AmberSoft;
+                    if (tb != null)
+                    {
+                        tb.Text = "PRO 專業版";
+                        tb.Foreground = UiHelpers.Amber;
+                    }
+                }
             }
         }
 
