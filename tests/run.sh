@@ -6,4 +6,5 @@ cd "$(dirname "$0")/.."
 . stubs/env.sh
 export TMPDIR="$(mktemp -d)"
 trap 'rm -rf "$TMPDIR"' EXIT
-dotnet test tests/PelviMex.Tests "$@"
+# One CPU: Mono's registry loses values that threads read at once (the scan's parallel tasks).
+taskset -c 0 dotnet test tests/PelviMex.Tests "$@"
