@@ -9,9 +9,10 @@
  * boot-time clock. A share mode of 0 takes an exclusive flock, any other a shared one, so two
  * opens through this library conflict the way Windows share modes do.
  *
- * Paths: a leading \\?\ is dropped and backslashes count as separators, as on Windows; UNC and
- * \\.\ device paths are not found. Mono's DllImport with SetLastError=true stores errno after the
- * call, so each failure leaves the Win32 error code in errno for Marshal.GetLastWin32Error.
+ * Paths: a leading \\?\ is dropped; any other backslash is kept as part of a name, as Mono's own
+ * file calls keep it, so both reach the same file. UNC and \\.\ device paths are not found.
+ * Mono's DllImport with SetLastError=true stores errno after the call, so each failure leaves the
+ * Win32 error code in errno for Marshal.GetLastWin32Error.
  */
 #define _GNU_SOURCE
 #include <dirent.h>
@@ -179,7 +180,6 @@ static char *linux_path(const WCHAR *name)
         set_last_error(err);
         return NULL;
     }
-    for (char *p = s; *p; p++) if (*p == '\\') *p = '/';
     return s;
 }
 
