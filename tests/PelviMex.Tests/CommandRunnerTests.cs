@@ -1,7 +1,9 @@
 /*
- * Tests of CommandRunner and of the deep repair jobs that run through it: against the tool
- * stand-ins of stubs/windows/System32, or against a temporary Windows folder whose System32 holds
- * only the tool a test writes into it. SystemRoot and POWERCFG_STATE are restored afterwards.
+ * Tests of CommandRunner and of the deep repair jobs: against the tool stand-ins of
+ * stubs/windows/System32 and the Defender scanner that stubs/env.sh puts in place, or against a
+ * temporary Windows folder whose System32 holds only the tool a test writes into it. The paid
+ * repairs are called on the service directly, as the worker calls them once the licence passes.
+ * SystemRoot and POWERCFG_STATE are restored afterwards.
  */
 using System;
 using System.Collections.Generic;
@@ -63,15 +65,46 @@ namespace PelviMex.Tests
             Assert.Contains(lines, l => l.Contains("did not find any integrity violations"));
         }
 
-        [Fact]
-        public void ChkdskScan_RunsToItsVerdict_WithTheToolLinesStreamed()
+        [Theory]
+        [InlineData("DismRestoreHealth", "Repaired")]
+        [InlineData("RepairNetwork", "Repaired")]
+        public void OtherRepairs_RunToTheirVerdict(string action, string category)
         {
             UseStandIns();
-            List<string> lines = new List<string>();
-            DeepRepairResult res = DeepRepairService.ExecuteElevatedAction("ChkdskScan", lines.Add);
+            DeepRepairResult res = DeepRepairService.ExecuteElevatedAction(action, null);
+            Assert.Equal(category, res.Category);
+        }
 
-            Assert.Equal("Clean", res.Category);
-            Assert.Contains(lines, l => l.Contains("No further action is required."));
+        [Fact]
+        public void ResetWindowsUpdate_CleansTheDownloadCacheAndKeepsTheFolder()
+        {
+            string download = Path.Combine(_tempWindows, "SoftwareDistribution", "Download");
+            string file = Path.Combine(download, "a1b2c3", "update.cab");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, new byte[2048]);
+
+            // The cleaner that RunResetWindowsUpdate wires in; the service manager is not on this machine.
+            DeepRepairResult res = DeepRepairService.ResetWindowsUpdateCore(download, null, null,
+                dir => JunkCleanerService.CleanDirectorySafe(dir, false, false, DateTime.UtcNow), null);
+
+            Assert.Equal("Repaired", res.Category);
+            Assert.False(File.Exists(file));
+            Assert.True(Directory.Exists(download));
+        }
+
+        [Fact]
+        public void DefenderQuickScan_FindsTheScannerAndReportsClean()
+        {
+            DeepRepairResult res = DeepRepairService.RunDefenderQuickScan(null);
+            Assert.True(res.Category == "Clean", string.Join("\n", res.Logs));
+            Assert.Contains(res.Logs, l => l.Contains("found no threats"));
+        }
+
+        [Fact]
+        public void MemoryDiagnostic_Opens()
+        {
+            UseStandIns();
+            Assert.Equal("Clean", DeepRepairService.LaunchWindowsMemoryDiagnostic(null).Category);
         }
 
         // A missing chkdsk.exe is caught by its locator; a missing sfc.exe reaches RunHidden with an

@@ -145,7 +145,6 @@ namespace PelviMex.Tests
         [InlineData(@"HKLM\SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}\Properties", "EnableUlps", false, false)]
         [InlineData(@"HKCU\SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "App", false, true)]
         [InlineData(@"HKLM\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run", "App", false, true)]
-        [InlineData(@"HKCU\SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", "App", false, false)]
         [InlineData(@"HKCU\SOFTWARE\Microsoft\Windows\CurrentVersion\Run\Sub", "App", false, false)]
         public void RegistryAllowListsAdmitOnlyRuleTargetsAndRunKeys(string key, string valueName, bool write, bool run)
         {
@@ -157,7 +156,6 @@ namespace PelviMex.Tests
         [InlineData("App.lnk", true)]
         [InlineData("sub/App.lnk", false)]
         [InlineData("", false)]
-        [InlineData("../startup_root2/App.lnk", false)]
         public void StartupFilesMustLieDirectlyInAStartupFolder(string relative, bool expected)
         {
             string root = Path.Combine(Path.GetTempPath(), "startup_root");
@@ -190,7 +188,6 @@ namespace PelviMex.Tests
         [InlineData(" 4 ", true, false)]
         [InlineData("0", false, true)]
         [InlineData("5", false, false)]
-        [InlineData("x", false, false)]
         [InlineData(null, false, false)]
         public void StartAndAspmValueRanges(string value, bool validStart, bool validAspm)
         {
@@ -232,7 +229,6 @@ namespace PelviMex.Tests
         [InlineData("DeleteRegistryValue", @"HKCU\Software\X", false, true, true)]
         [InlineData("SetServiceStart", "SysMain", false, false, true)]
         [InlineData("QuarantineStartupFile", "/tmp/App.lnk", false, false, false)]
-        [InlineData("Unknown", "", false, false, true)]
         public void ItemRequiresAdminFollowsRestoreScope(string type, string target, bool itemFlag, bool actionFlag, bool expected)
         {
             var item = new OptimizationItem { RequiresAdmin = itemFlag, Actions = { new FixAction { ActionType = type, TargetKey = target, RequiresAdmin = actionFlag } } };

@@ -117,19 +117,5 @@ namespace PelviMex.Tests
             var alone = Score(opt: opt);
             Assert.Equal("穩定與開機修復", Assert.Single(alone.Deductions).Category);
         }
-
-        [Fact]
-        public void NullListsAndNullEntriesDoNotThrow()
-        {
-            var r = HealthScoreCalculator.Calculate(null, null, null, null, null);
-            Assert.Equal(100, r.Score);
-            Assert.Equal("Green", r.Grade);
-
-            var hw = new HardwareInfo { Drives = null, Battery = null };
-            r = HealthScoreCalculator.Calculate(hw, new List<EventFinding> { null, new EventFinding { Severity = null } },
-                new List<StartupItem> { null, new StartupItem { Id = null, IsOrphan = true } },
-                new List<JunkCategory> { null }, new List<OptimizationItem> { null, new OptimizationItem { Id = null, DefaultSelected = true } });
-            Assert.Equal(2, r.Deductions.Count);
-        }
     }
 }

@@ -56,6 +56,18 @@ namespace PelviMex.Tests
         }
 
         [Fact]
+        public void DeactivatingRemovesTheSavedLicenceAndFallsBackToFree()
+        {
+            File.WriteAllText(_service.GetLicenseFilePath(), "PCDC1-e30.AAAA");
+            Assert.NotEqual("FREE_NO_LICENSE", _service.ValidateCurrentLicense().StatusCode);
+
+            _service.DeactivateLicense();
+
+            Assert.False(File.Exists(_service.GetLicenseFilePath()));
+            Assert.Equal("FREE_NO_LICENSE", _service.ValidateCurrentLicense().StatusCode);
+        }
+
+        [Fact]
         public void EveryFeatureIsDeniedWithoutLicence()
         {
             foreach (LicenseFeature feature in Enum.GetValues(typeof(LicenseFeature)))

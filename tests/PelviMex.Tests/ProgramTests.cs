@@ -12,6 +12,7 @@ using System.Linq;
 using Microsoft.Win32;
 using PelviMex.Core.Engine;
 using PelviMex.Core.Safety;
+using PelviMex.Core.Scanners;
 using PelviMex.Core.SystemUtil;
 using PelviMex.Models;
 using Xunit;
@@ -96,6 +97,29 @@ namespace PelviMex.Tests
             Assert.Contains("PelviMex Test Suite App", html);
             Assert.Contains(RunValue, html);
             Assert.Contains("data:image/png;base64,", html);
+        }
+
+        [Fact]
+        public void OneClickPlan_OfAScanHoldsTheBloatRunValueAndUserTemp()
+        {
+            using (var run = Registry.CurrentUser.CreateSubKey(RunKey)) run.SetValue(RunValue, "BingWallpaper.exe");
+            UserTempFile("old.tmp", true);
+
+            var plan = OneClickSafeFixPlanner.BuildPlan(new HealthScanCoordinator().RunFullScanSync(null));
+
+            Assert.Contains(plan.UserOptimizations, o => o.RuleId == "RULE_STARTUP_BLOAT" && o.Actions.Any(a => a.ValueName == RunValue));
+            Assert.Contains("UserTemp", plan.UserJunkCategoryIds);
+        }
+
+        [Fact]
+        public void LogUnhandledException_AppendsTheEntryToTheErrorLog()
+        {
+            Program.LogUnhandledException("first", new InvalidOperationException("boom"));
+            Program.LogUnhandledException("second", null);
+
+            string log = File.ReadAllText(Path.Combine(ElevationService.GetAppDataRoot(), "logs", "error.log"));
+            Assert.Contains("[first] System.InvalidOperationException: boom", log);
+            Assert.Contains("[second] (null exception)", log);
         }
 
         /// <summary>Writes the request into the ipc folder as RunElevatedOperation does, runs the
