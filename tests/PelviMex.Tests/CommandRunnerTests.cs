@@ -96,7 +96,7 @@ namespace PelviMex.Tests
         public void DefenderQuickScan_FindsTheScannerAndReportsClean()
         {
             DeepRepairResult res = DeepRepairService.RunDefenderQuickScan(null);
-            Assert.True(res.Category == "Clean", string.Join("\n", res.Logs));
+            Assert.Equal("Clean", res.Category);
             Assert.Contains(res.Logs, l => l.Contains("found no threats"));
         }
 
