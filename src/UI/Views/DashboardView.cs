@@ -1930,6 +1930,7 @@ namespace PelviMex.UI.Views
                 for (int i = 0; i < report.EventFindings.Count; i++)
                 {
                     var f = report.EventFindings[i];
+                    if (f == null) continue;
                     // isCritical is false for mitigated findings even when their severity is
                     // Critical, so mitigation always wins the colour choice.
                     bool isCritical = !f.IsMitigated && string.Equals(f.Severity, "Critical", StringComparison.OrdinalIgnoreCase);
