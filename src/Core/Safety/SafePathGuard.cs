@@ -17,17 +17,17 @@ namespace PelviMex.Core.Safety
     // ── 路徑安全守門員（白名單 + 黑名單 + 符號連結 / Reparse Point 防護）────────────
     // 用於清理程式實際 File.Delete(...) 前的「最後防線」守門員。
     //
-    //  v1.3.0 強化重點：
-    //  - B1：黑名單使用「正規化比對」取代字串子字串比對；允許自動清理的白名單子樹
+    //  防護重點：
+    //  - 黑名單使用「正規化比對」取代字串子字串比對；允許自動清理的白名單子樹
     //        僅限 Windows\Temp、Windows\SoftwareDistribution\Download、Windows\Minidump；
     //        其餘 Windows 子目錄（System32、WinSxS、SysWOW64 等）一律拒刪。
-    //  - B2：驗證時若仍存在 Reparse Point（符號連結 / 掛載點 / junction）即跳過，
+    //  - 驗證時若仍存在 Reparse Point（符號連結 / 掛載點 / junction）即跳過，
     //        避免 junction 把路徑轉向 System32 等系統目錄。
-    //  - B3：AppData 整棵樹、ProgramData、使用者 Downloads/Desktop/Documents、%OneDrive%
+    //  - AppData 整棵樹、ProgramData、使用者 Downloads/Desktop/Documents、%OneDrive%
     //        改為「绝对黑名单」（硬性拒絕，非僅作白名單判斷的前置條件）。
-    //  - B4：應用程式快取類別另設副檔名黑名單，永不刪除資料庫/憑證/文件類檔案；
+    //  - 應用程式快取類別另設副檔名黑名單，永不刪除資料庫/憑證/文件類檔案；
     //        WAL / SHM / journal 等資料庫配對檔一律禁止。
-    //  - P11：10 分鐘暫存寬限期，涵蓋 LastWriteTime 與 CreationTime。
+    //  - 10 分鐘暫存寬限期，涵蓋 LastWriteTime 與 CreationTime。
     //  - 路徑支援：明文禁止 \\?\、\??\、\\.\ 與 UNC \\。
     public static class SafePathGuard
     {
@@ -46,7 +46,7 @@ namespace PelviMex.Core.Safety
             ".pst", ".ost"
         };
 
-        // ── 快取的「使用者 / 設定檔」關鍵路徑（啟動時一次解析，供 B3 絕對黑名單使用）──
+        // ── 快取的「使用者 / 設定檔」關鍵路徑（啟動時一次解析，供絕對黑名單使用）──
         // 快取原因：IsInHardDeniedPath 每個候選檔都會被呼叫一次（O(N)），
         // 若每次重新讀取環境變數 / SpecialFolder 將帶來 O(N*X) 的重複工作。
         // 同時 ProfileDir / LocalAppData / ProgramData 也需要至少「一層容錯」
@@ -300,7 +300,7 @@ namespace PelviMex.Core.Safety
         /// <summary>解析 Windows 下允許自動清理的安全子樹（正規化、去尾端反斜線）。用 Path.Combine
         /// 逐層串接，不使用字串相加，以符合 Path.Combine 對路徑形狀的契約。
         ///
-        /// B1.5（v1.3.0 防護補強）：本白名單只列出「單純、可被 Windows 自動或人為安全重建」的快取區塊。
+        /// 本白名單只列出「單純、可被 Windows 自動或人為安全重建」的快取區塊。
         /// 下列路徑**故意排除**（白名單漏列等同被 IsInHardDeniedPath 擋住）：
         /// - SoftwareDistribution\Catroot2：更新授權記錄（catdb / edb）；刪除後需重新下載所有更新。
         /// - SoftwareDistribution\DataStore：Windows Update 履歷與日誌；刪除後需重建 Update 狀態。
@@ -355,7 +355,7 @@ namespace PelviMex.Core.Safety
             AddSpecialFolder(raw, Environment.SpecialFolder.ProgramFiles);
             AddSpecialFolder(raw, Environment.SpecialFolder.ProgramFilesX86);
 
-            // B3：使用者常用資料夾
+            // 使用者常用資料夾
             string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             if (!string.IsNullOrEmpty(profile))
             {
@@ -381,7 +381,7 @@ namespace PelviMex.Core.Safety
                 AddNormalized(raw, Path.Combine(winDir, @"WinSxS"));
             }
 
-            // B3：Recovery / $Recycle.Bin / EFI（非使用者常用資料夾但屬於系統關鍵）
+            // Recovery / $Recycle.Bin / EFI（非使用者常用資料夾但屬於系統關鍵）
             string sysRoot = GetSystemDriveRoot();
             if (!string.IsNullOrEmpty(sysRoot))
             {
@@ -469,7 +469,7 @@ namespace PelviMex.Core.Safety
         /// 比對模型（採正規化比較，取代 Contains 字串模糊匹配）：
         /// 1. `Windows` 整棵樹：僅放行 CachedAllowedWindowsCleanerSubtrees 之內的
         ///    Temp / SoftwareDistribution\Download / Minidump；
-        ///    其餘 Windows 路徑（System32 / WinSxS / SysWOW64 等）一律觸發硬禁刪（B1）。
+        ///    其餘 Windows 路徑（System32 / WinSxS / SysWOW64 等）一律觸發硬禁刪。
         /// 2. Users / UserProfile / ProgramData / AppData / OneDrive：candidate 等同於或為其祖先 → 硬禁刪；
         ///    OneDrive 子樹內的路徑也一律硬禁刪。
         /// 3. 其他 HardDeniedRoots（Desktop / 使用者資料夾 / Recovery / $Recycle.Bin / EFI 等）：
@@ -522,7 +522,7 @@ namespace PelviMex.Core.Safety
             // caller's containment check.
             if (IsEqualOrAncestor(candidateTrimmed, CachedUserProfileDir)) return true;
             if (IsEqualOrAncestor(candidateTrimmed, CachedProgramDataDir)) return true;
-            // B3：AppData 整棵樹（LocalAppData / ApplicationData）絕對禁止。
+            // AppData 整棵樹（LocalAppData / ApplicationData）絕對禁止。
             if (IsEqualOrAncestor(candidateTrimmed, CachedLocalAppDataDir)) return true;
             if (IsEqualOrAncestor(candidateTrimmed, CachedAppDataDir)) return true;
 
@@ -578,7 +578,7 @@ namespace PelviMex.Core.Safety
             return true;
         }
 
-        // ── P2：用 GetFileAttributesW 安全查詢屬性 ───────────────
+        // ── 用 GetFileAttributesW 安全查詢屬性 ───────────────
         // 不開啟檔案，僅讀屬性；若檔案正處於寫入鎖定狀態（刪除嘗試時常見），此呼叫不會干擾鎖定。
         public static bool IsReparsePoint(string path)
         {
@@ -638,7 +638,7 @@ namespace PelviMex.Core.Safety
             }
         }
 
-        /// <summary>B2：自下而上走訪父目錄，直到根目錄，檢查每一層是否為 Reparse Point。
+        /// <summary>自下而上走訪父目錄，直到根目錄，檢查每一層是否為 Reparse Point。
         /// 防止攻擊者把 `%Temp%` 或 AppCache 底下的某層目錄換成符號連結、把清理程式
         /// 欺騙到系統關鍵目錄上（例如 Windows\System32）。</summary>
         public static bool HasReparsePointInHierarchy(string path)
@@ -670,7 +670,7 @@ namespace PelviMex.Core.Safety
             return false;
         }
 
-        // ── B4：應用程式快取類別的副檔名黑名單 ────────────────────
+        // ── 應用程式快取類別的副檔名黑名單 ────────────────────
         /// <summary>判斷檔名末段副檔名是否屬於「絕不可刪除」的使用者資料 / 資料庫 / 憑證類別。
         /// 副檔名比對採「字串結尾」，不採 Contains，避免
         /// `obfuscated.dbexample` 這類名稱被誤拒。</summary>
@@ -709,7 +709,7 @@ namespace PelviMex.Core.Safety
             return ForbiddenAppCacheExtensions.Contains(fileExt);
         }
 
-        // ── P11：暫存檔寬限期 ──────────────────────
+        // ── 暫存檔寬限期 ──────────────────────
         /// <summary>判斷暫存檔是否「仍處於近期操作狀態」：
         /// LastWriteTime 距今小於 graceMinutes 分鐘即視為仍處於作用期間。</summary>
         public static bool IsFreshTempFile(DateTime lastWriteTimeUtc, DateTime utcNow, int graceMinutes)
@@ -739,7 +739,7 @@ namespace PelviMex.Core.Safety
             return (utcNow - effective).TotalMinutes < graceMinutes;
         }
 
-        // ── P12：整合各道防線的刪檔前總檢查 ────────────────────────
+        // ── 整合各道防線的刪檔前總檢查 ────────────────────────
         // isAppCacheCategory 表示「是否啟用應用程式快取副檔名黑名單」；
         // 硬黑名單則不論分類一律先檢查。
         /// <param name="rejectReason">輸出失敗原因，用於稽核 JSON（例如「受保護的資料庫、憑證或文件副檔名」）。</param>
@@ -796,7 +796,7 @@ namespace PelviMex.Core.Safety
                 return false;
             }
 
-            // 防線 4：B4 副檔名黑名單（僅適用於應用程式快取類別）
+            // 防線 4：副檔名黑名單（僅適用於應用程式快取類別）
             if (isAppCacheCategory && IsExtensionForbiddenForAppCache(normalizedFile))
             {
                 // The extension list applies only when the caller marks the category as
@@ -806,7 +806,7 @@ namespace PelviMex.Core.Safety
                 return false;
             }
 
-            // 防線 5：P11 寬限期檢查（LastWriteTime + CreationTime）。
+            // 防線 5：寬限期檢查（LastWriteTime + CreationTime）。
             if (applyFreshTempGrace)
             {
                 try
@@ -889,7 +889,7 @@ namespace PelviMex.Core.Safety
                 return false;
             }
 
-            // 防線 4（可選）：B4 副檔名黑名單（資料庫 / 憑證 / 使用者文件類別）。
+            // 防線 4（可選）：副檔名黑名單（資料庫 / 憑證 / 使用者文件類別）。
             if (enforceNoUserDataExtensions && IsExtensionForbiddenForAppCache(normalizedFile))
             {
                 rejectReason = "受保護的資料庫、憑證或文件副檔名";

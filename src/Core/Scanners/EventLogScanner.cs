@@ -31,7 +31,7 @@ namespace PelviMex.Core.Scanners
     /// </summary>
     public class EventLogScanner
     {
-        /// <summary>Maximum raw records pulled per query per log (per spec).</summary>
+        /// <summary>Maximum raw records pulled per query per log.</summary>
         private const int MaxRecordsPerLog = 500;
 
         /// <summary>14 days expressed in milliseconds for the EventLogQuery timediff filter.</summary>
