@@ -53,11 +53,8 @@ namespace PelviMex.UI
             // For a 1920×1040 work area this gives floor(956.8) = 956 high and floor(1766.4) =
             // 1766 wide. A zero, negative or NaN size fails the > 0 test and takes the fixed
             // fallback.
-            double h = workHeight > 0 ? Math.Floor(workHeight * 0.92d) : 640d;
-            double w = workWidth > 0 ? Math.Floor(workWidth * 0.92d) : 620d;
-
-            safeMaxH = h;
-            safeMaxW = w;
+            safeMaxH = workHeight > 0 ? Math.Floor(workHeight * 0.92d) : 640d;
+            safeMaxW = workWidth > 0 ? Math.Floor(workWidth * 0.92d) : 620d;
         }
 
         public ActivationWindow(LicenseService licenseService, bool isStartupPrompt, string featureGateExplanation)

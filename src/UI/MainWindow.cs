@@ -1356,10 +1356,9 @@ namespace PelviMex.UI
             }
 
             // 判定「實際存在可還原的個人帳號登錄修改項目」— 才決定是否走使用者帳號還原。
-            bool snapshotHasUserRegistryRecords = BackupRestoreService.SnapshotHasUserRecords(snapshotForDecision);
             // Both decision flags come from the snapshot chosen above, but every request below
             // passes the original snapshot's FilePath.
-            bool requiresUserRestore = snapshotHasUserRegistryRecords;
+            bool requiresUserRestore = BackupRestoreService.SnapshotHasUserRecords(snapshotForDecision);
 
             // 判定快照是否含系統級項目，若含則觸發 UAC 提權執行
             bool requiresAdmin = BackupRestoreService.SnapshotRequiresAdmin(snapshotForDecision);

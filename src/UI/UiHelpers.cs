@@ -276,9 +276,8 @@ namespace PelviMex.UI
             if (string.IsNullOrEmpty(normalized) || !Directory.Exists(normalized))
                 throw new DirectoryNotFoundException("找不到資料夾：" + dir);
 
-            string psi = GetExplorerExePath();
             var startInfo = new ProcessStartInfo();
-            startInfo.FileName = psi;
+            startInfo.FileName = GetExplorerExePath();
             // Quoting keeps paths with spaces as a single argument.
             startInfo.Arguments = "\"" + normalized + "\"";
             startInfo.UseShellExecute = false;
@@ -317,9 +316,8 @@ namespace PelviMex.UI
                 }
             }
 
-            string psi = GetExplorerExePath();
             var startInfo = new ProcessStartInfo();
-            startInfo.FileName = psi;
+            startInfo.FileName = GetExplorerExePath();
             // The switch and the quoted path must stay in one argument string with the comma and
             // no space between them.
             startInfo.Arguments = "/select,\"" + normalized + "\"";

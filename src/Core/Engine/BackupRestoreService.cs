@@ -1093,10 +1093,9 @@ namespace PelviMex.Core.Engine
             }
 
             // SafePathGuard.IsSubPathOf 已允許隔離區根目錄本身，此處須先排除隔離區根目錄
-            string qNorm2 = qFull.TrimEnd('\\');
             // A source equal to the quarantine root, compared case-insensitively after removing
             // trailing backslashes, is rejected along with anything outside it.
-            if (string.Equals(qNorm2, quarantineRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
+            if (string.Equals(qFull.TrimEnd('\\'), quarantineRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
                 || !PelviMex.Core.Safety.SafePathGuard.IsSubPathOf(qFull, quarantineRoot))
             {
                 error = "隔離來源檔案超出備份隔離區範圍：" + quarantinePath;

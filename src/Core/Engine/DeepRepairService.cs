@@ -1534,7 +1534,6 @@ namespace PelviMex.Core.Engine
                 if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.StartPending)
                 {
                     sc.Stop();
-                    bool isStopping = true;
                     try
                     {
                         sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(15));
@@ -1543,7 +1542,7 @@ namespace PelviMex.Core.Engine
                     {
                         // 超時繼續
                     }
-                    return isStopping;
+                    return true;
                 }
             }
             return false;

@@ -989,7 +989,6 @@ namespace PelviMex.Core.Engine
                     if (sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.StartPending)
                     {
                         sc.Stop();
-                        bool result = true;
                         try
                         {
                             // Waits up to 15 seconds. A timeout is swallowed and the method still
@@ -1001,7 +1000,7 @@ namespace PelviMex.Core.Engine
                         {
                             // Stop 已送出；15 秒內未觀察到 STOPPED 狀態仍繼續清理。
                         }
-                        return result;
+                        return true;
                     }
                 }
             }
@@ -1254,8 +1253,7 @@ namespace PelviMex.Core.Engine
             };
             if (!string.IsNullOrEmpty(localApp))
             {
-                string lineCachePath = Path.Combine(localApp, "LINE\\Cache");
-                lineCacheDef.Paths.Add(lineCachePath);
+                lineCacheDef.Paths.Add(Path.Combine(localApp, "LINE\\Cache"));
             }
             categories.Add(lineCacheDef);
 

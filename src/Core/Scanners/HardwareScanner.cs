@@ -813,8 +813,7 @@ namespace PelviMex.Core.Scanners
             result.Sort(delegate(CpuBurnerProcessItem a, CpuBurnerProcessItem b)
             {
                 int cmp;
-                double am = a.TotalCpuMinutes;
-                cmp = b.TotalCpuMinutes.CompareTo(am);
+                cmp = b.TotalCpuMinutes.CompareTo(a.TotalCpuMinutes);
                 if (cmp != 0) return cmp;
                 cmp = b.WorkingSetMB.CompareTo(a.WorkingSetMB);
                 if (cmp != 0) return cmp;
@@ -1075,8 +1074,7 @@ namespace PelviMex.Core.Scanners
                                 // The registry product name goes through NormalizeOsProductName,
                                 // so a build of 22000 or higher that still carries the Windows 10
                                 // prefix is relabelled.
-                                string corrected = NormalizeOsProductName(productName, currentBuild);
-                                info.OsCaption = corrected;
+                                info.OsCaption = NormalizeOsProductName(productName, currentBuild);
                             }
                             if (string.IsNullOrWhiteSpace(info.OsVersion) && !string.IsNullOrWhiteSpace(currentBuild))
                             {

@@ -143,8 +143,7 @@ namespace PelviMex.Core.Scanners
                                 var item = new ServiceStatusItem();
                                 item.ServiceName = key;
 
-                                string rawDisplay = sub.GetValue("DisplayName") as string;
-                                string displayName = rawDisplay;
+                                string displayName = sub.GetValue("DisplayName") as string;
 
                                 // A blank or "@"-prefixed registry name is replaced by the
                                 // controller's name when one was captured. Otherwise an "@" value

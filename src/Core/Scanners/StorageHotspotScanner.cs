@@ -154,8 +154,7 @@ namespace PelviMex.Core.Scanners
                 }
                 // Trailing separators are trimmed on both sides and case is ignored, so "c:\" and
                 // "C:" match.
-                string a = root.TrimEnd('\\');
-                return string.Equals(a, sysRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+                return string.Equals(root.TrimEnd('\\'), sysRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
