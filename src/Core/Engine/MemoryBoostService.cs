@@ -289,7 +289,7 @@ namespace PelviMex.Core.Engine
             if (totalBytes > 0)
             {
                 ulong used = totalBytes >= availBytes ? totalBytes - availBytes : 0;
-                double pct = (double)used / (double)totalBytes * 100.0;
+                double pct = (double)used / totalBytes * 100.0;
                 if (pct < 0) pct = 0;
                 if (pct > 100) pct = 100;
                 return Math.Round(pct, 1);

@@ -353,7 +353,7 @@ namespace PelviMex.Core.Engine
                     // and a point up to 5 minutes in the future is still accepted.
                     double minutesAgo = (localNow - latestExistingLocal.Value).TotalMinutes;
                     // 5 分鐘保險邊際，處理時間戳前後對齊與時鐘抖動
-                    if (minutesAgo >= -5 && minutesAgo <= (double)throttleMinutes)
+                    if (minutesAgo >= -5 && minutesAgo <= throttleMinutes)
                     {
                         result.Success = true;
                         result.OutcomeCode = "THROTTLED_24H";

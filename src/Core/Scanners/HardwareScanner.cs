@@ -1543,7 +1543,7 @@ namespace PelviMex.Core.Scanners
                         {
                             // Free space of the system drive in GiB with two decimals: 53687091200
                             // bytes gives 50.00.
-                            info.SystemDriveFreeGB = Math.Round((double)di.AvailableFreeSpace / (1024.0 * 1024 * 1024), 2);
+                            info.SystemDriveFreeGB = Math.Round(di.AvailableFreeSpace / (1024.0 * 1024 * 1024), 2);
                             info.SystemDriveFreePercent = freePct;
                         }
                     }

@@ -231,7 +231,7 @@ namespace PelviMex.Core.Scanners
             {
                 object raw = key.GetValue(valueName);
                 if (raw == null) return 0L;
-                if (raw is int) { int v = (int)raw; return v >= 0 ? (uint)v : (uint)v; }
+                if (raw is int) return (uint)(int)raw;
                 if (raw is uint) return (uint)raw;
                 long asLong = Convert.ToInt64(raw, CultureInfo.InvariantCulture);
                 return asLong > 0L ? asLong : 0L;
