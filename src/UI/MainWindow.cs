@@ -92,14 +92,14 @@ namespace PelviMex.UI
             double idealMinH = workH < 600 ? 430 : 540;
 
             // 硬底線：依工作區比例限制最小尺寸（否則會把視窗推到工作區外）
-            double hardScale = workW < 1000 ? 0.92 : 0.96;
-            double hardMargin = workH < 600 ? 0.9 : 0.94;
+            double hardScaleW = workW < 1000 ? 0.92 : 0.96;
+            double hardScaleH = workH < 600 ? 0.9 : 0.94;
 
             // Each minimum is the smaller of the ideal minimum and a fraction of the work area.
             // For workW = 960: min(800, 960 x 0.92 = 883.2) gives 800. For workH = 560: min(430,
             // 504) gives 430.
-            minW = Math.Floor(Math.Min(idealMinW, workW * hardScale));
-            minH = Math.Floor(Math.Min(idealMinH, workH * hardMargin));
+            minW = Math.Floor(Math.Min(idealMinW, workW * hardScaleW));
+            minH = Math.Floor(Math.Min(idealMinH, workH * hardScaleH));
 
             // 最小尺寸絕不可大於實際初始尺寸，否則會被 WPF 強制放大而溢出螢幕
             if (minW > w) minW = w;
@@ -394,15 +394,15 @@ namespace PelviMex.UI
             DockPanel.SetDock(brandHeader, Dock.Top);
             mainStack.Children.Add(brandHeader);
 
-            // ===== License status section =====
-            var licenseSection = new Border
+            // ===== Sidebar info card =====
+            var infoSection = new Border
             {
                 Background = UiHelpers.BrushFromHex("#1E293B"),
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(12, 10, 12, 10),
                 Margin = new Thickness(14, 12, 14, 18)
             };
-            var licText = new TextBlock
+            var infoText = new TextBlock
             {
                 Text = "🔒 軟體本體離線運作\n不回傳個人資料\n版本 v1.7.0",
                 FontFamily = UiHelpers.MainFont,
@@ -410,9 +410,9 @@ namespace PelviMex.UI
                 Foreground = UiHelpers.BrushFromHex("#CBD5E1"),
                 LineHeight = 18
             };
-            licenseSection.Child = licText;
-            DockPanel.SetDock(licenseSection, Dock.Bottom);
-            mainStack.Children.Add(licenseSection);
+            infoSection.Child = infoText;
+            DockPanel.SetDock(infoSection, Dock.Bottom);
+            mainStack.Children.Add(infoSection);
 
             // ===== Nav buttons section =====
             var navStack = new StackPanel();
@@ -1229,7 +1229,7 @@ namespace PelviMex.UI
                 ? "正在請求系統管理員授權並建立還原點..."
                 : "正在建立自動備份還原點並套用安全優化...");
 
-            bool optimizationSucceeded = false;
+            bool anyOptimizationRan = false;
             try {
                 string backupRootDir = BackupRestoreService.GetDefaultBackupDir();
                 string token = LicenseService.Default.GetRawLicenseToken();
@@ -1260,13 +1260,13 @@ namespace PelviMex.UI
                     }
 
                     // A cancelled prompt returns before the user items run and before
-                    // optimizationSucceeded is set, so nothing is applied and no rescan follows.
+                    // anyOptimizationRan is set, so nothing is applied and no rescan follows.
                     if (adminResp.CancelledByUser)
                     {
                         _optimizerView.ShowFeedback(adminResp.Message, false);
                         return;
                     }
-                    optimizationSucceeded = true;
+                    anyOptimizationRan = true;
                 }
 
                 // 2. 執行本帳號下的使用者級優化（排除提權處理）
@@ -1282,7 +1282,7 @@ namespace PelviMex.UI
 
                     _progressLabel.Text = "正在套用本帳號下的安全優化並建立還原點...";
                     userResp = await Task.Run(() => ElevationService.ExecuteOperationCore(userReq));
-                    optimizationSucceeded = true;
+                    anyOptimizationRan = true;
                 }
 
                 // 統合兩項執行結果反饋於專區面板
@@ -1317,7 +1317,7 @@ namespace PelviMex.UI
 
             // Runs when at least one group was executed, whatever its Success value, so the
             // snapshot list and report reflect any new backup.
-            if (optimizationSucceeded) {
+            if (anyOptimizationRan) {
                 RefreshSnapshots();
                 TriggerFullScan();
             }
@@ -1367,7 +1367,7 @@ namespace PelviMex.UI
                 ? "正在請求系統管理員授權以執行安全還原..." 
                 : "正在還原系統設定與開機捷徑...");
 
-            bool restoreSucceeded = false;
+            bool restoreRequestSent = false;
             try {
                 string backupRootDir = BackupRestoreService.GetDefaultBackupDir();
                 string token = LicenseService.Default.GetRawLicenseToken();
@@ -1388,7 +1388,7 @@ namespace PelviMex.UI
 
                     var allResp = await Task.Run(() => ElevationService.ExecuteOperationCore(allReq));
                     _restoreView.ShowFeedback(allResp.Message, allResp.Success);
-                    restoreSucceeded = true;
+                    restoreRequestSent = true;
                 }
                 else
                 {
@@ -1425,7 +1425,7 @@ namespace PelviMex.UI
                             _restoreView.ShowFeedback(adminResp.Message, false);
                             return;
                         }
-                        restoreSucceeded = true;
+                        restoreRequestSent = true;
                     }
 
                     // 2. 若快照含使用者登錄及開機捷徑項目，執行本帳號下的使用者級還原
@@ -1442,7 +1442,7 @@ namespace PelviMex.UI
 
                         _progressLabel.Text = "正在還原本帳號下的登錄設定與開機捷徑...";
                         userResp = await Task.Run(() => ElevationService.ExecuteOperationCore(userReq));
-                        restoreSucceeded = true;
+                        restoreRequestSent = true;
                     }
 
                     // 統合系統與使用者次作業的回饋統計訊息
@@ -1476,9 +1476,9 @@ namespace PelviMex.UI
                 SetBusy(false, string.Empty);
             }
 
-            // restoreSucceeded means a restore request was sent, not that it succeeded. It
-            // triggers the snapshot refresh and rescan either way.
-            if (restoreSucceeded) {
+            // Once a restore request was sent, the snapshot refresh and rescan follow whatever its
+            // result.
+            if (restoreRequestSent) {
                 RefreshSnapshots();
                 TriggerFullScan();
             }

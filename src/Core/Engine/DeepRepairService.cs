@@ -897,12 +897,12 @@ namespace PelviMex.Core.Engine
                 return res;
             }
 
-            string out清理 = NormalizeMultilineOutput(rawOutput);
+            string outClean = NormalizeMultilineOutput(rawOutput);
 
             // 偵測損毀元件存放區中繼資料（必須先於其他判定）
-            if (ContainsIgnoreCase(out清理, "元件中繼資料已損毀") ||
-                ContainsIgnoreCase(out清理, "corrupted component metadata") ||
-                ContainsIgnoreCase(out清理, "component metadata is corrupted"))
+            if (ContainsIgnoreCase(outClean, "元件中繼資料已損毀") ||
+                ContainsIgnoreCase(outClean, "corrupted component metadata") ||
+                ContainsIgnoreCase(outClean, "component metadata is corrupted"))
             {
                 res.Success = false;
                 res.RecommendReboot = false;
@@ -917,10 +917,10 @@ namespace PelviMex.Core.Engine
                 // With exit code 0, a no-violations phrase yields Clean without reboot, and a
                 // repaired phrase in the next block yields Repaired with reboot. Because the clean
                 // test comes first, output containing both kinds of phrase is reported as Clean.
-                if (ContainsIgnoreCase(out清理, "did not find any integrity violations") ||
-                    ContainsIgnoreCase(out清理, "找不到任何完整性違規") ||
-                    ContainsIgnoreCase(out清理, "找不到任何完整性的違規") ||
-                    ContainsIgnoreCase(out清理, "未找到任何完整性冲突"))
+                if (ContainsIgnoreCase(outClean, "did not find any integrity violations") ||
+                    ContainsIgnoreCase(outClean, "找不到任何完整性違規") ||
+                    ContainsIgnoreCase(outClean, "找不到任何完整性的違規") ||
+                    ContainsIgnoreCase(outClean, "未找到任何完整性冲突"))
                 {
                     res.Success = true;
                     res.RecommendReboot = false;
@@ -933,10 +933,10 @@ namespace PelviMex.Core.Engine
             // 成功：已發現受損檔案且已順利修復
             if (exitCode == 0)
             {
-                if (ContainsIgnoreCase(out清理, "found corrupt files and successfully repaired them") ||
-                    ContainsIgnoreCase(out清理, "發現受損檔案，且已順利修復") ||
-                    ContainsIgnoreCase(out清理, "發現損毀的檔案並已成功修復") ||
-                    ContainsIgnoreCase(out清理, "找到了损坏文件并成功修复了它们"))
+                if (ContainsIgnoreCase(outClean, "found corrupt files and successfully repaired them") ||
+                    ContainsIgnoreCase(outClean, "發現受損檔案，且已順利修復") ||
+                    ContainsIgnoreCase(outClean, "發現損毀的檔案並已成功修復") ||
+                    ContainsIgnoreCase(outClean, "找到了损坏文件并成功修复了它们"))
                 {
                     res.Success = true;
                     res.RecommendReboot = true;
@@ -947,10 +947,10 @@ namespace PelviMex.Core.Engine
             }
 
             // 需先進行映像修復：無法修復部分檔案
-            if (ContainsIgnoreCase(out清理, "unable to fix some") ||
-                ContainsIgnoreCase(out清理, "無法修復其中某些檔案") ||
-                ContainsIgnoreCase(out清理, "無法修復其中部分檔案") ||
-                ContainsIgnoreCase(out清理, "无法修复其中的某些文件"))
+            if (ContainsIgnoreCase(outClean, "unable to fix some") ||
+                ContainsIgnoreCase(outClean, "無法修復其中某些檔案") ||
+                ContainsIgnoreCase(outClean, "無法修復其中部分檔案") ||
+                ContainsIgnoreCase(outClean, "无法修复其中的某些文件"))
             {
                 // The unable-to-fix and pending-repair checks ignore the exit code, so they apply
                 // whether SFC returned 0 or not. Both give a Warning that advises a follow-up step
@@ -963,11 +963,11 @@ namespace PelviMex.Core.Engine
             }
 
             // 擱置中修復作業需重開機
-            if (ContainsIgnoreCase(out清理, "system repair pending") ||
-                ContainsIgnoreCase(out清理, "pending system repair") ||
-                ContainsIgnoreCase(out清理, "擱置中的系統修復作業") ||
-                ContainsIgnoreCase(out清理, "等待重新開機") ||
-                ContainsIgnoreCase(out清理, "等待重新启动"))
+            if (ContainsIgnoreCase(outClean, "system repair pending") ||
+                ContainsIgnoreCase(outClean, "pending system repair") ||
+                ContainsIgnoreCase(outClean, "擱置中的系統修復作業") ||
+                ContainsIgnoreCase(outClean, "等待重新開機") ||
+                ContainsIgnoreCase(outClean, "等待重新启动"))
             {
                 res.Success = false;
                 res.RecommendReboot = true;
@@ -1083,24 +1083,24 @@ namespace PelviMex.Core.Engine
 
             string outClean = NormalizeMultilineOutput(rawOutput);
 
-            // hasNoThreats1 requires exit code 0 plus a clean-scan line such as "found no
+            // hasNoThreats requires exit code 0 plus a clean-scan line such as "found no
             // threats", "found 0 threats" or the Chinese no-threat phrase. Its only effect is to
             // stop the bare code text 0x80508023 from counting as a threat.
-            bool hasNoThreats1 = exitCode == 0 && DefenderNoThreatsRegex.IsMatch(outClean);
+            bool hasNoThreats = exitCode == 0 && DefenderNoThreatsRegex.IsMatch(outClean);
 
             // 威脅偵測關鍵字：僅在真實威脅命中統計行、清理列表、威脅碼（HRESULT）出現時判定為威脅，不再單靠 exitCode == 2。
-            bool foundThreats1 = ContainsIgnoreCase(outClean, "LIST OF DETECTED THREATS")
+            bool foundThreats = ContainsIgnoreCase(outClean, "LIST OF DETECTED THREATS")
                               || ContainsIgnoreCase(outClean, "MpCleanThreats")
                               || DefenderThreatsFoundRegex.IsMatch(outClean)
                               || DefenderZhThreatsFoundRegex.IsMatch(outClean)
-                              || (!hasNoThreats1 && ContainsIgnoreCase(outClean, "0x80508023"));
+                              || (!hasNoThreats && ContainsIgnoreCase(outClean, "0x80508023"));
 
-            // foundThreats1 holds on any of these: a detected-threats list header, an
+            // foundThreats holds on any of these: a detected-threats list header, an
             // MpCleanThreats mention, a non-zero count line ("found 3 threats" matches, "found 0
             // threats" does not), or 發現/发现 with a non-zero number and 威脅/威胁 within 20 characters
             // on one line. The code case above also counts. With exit code 0 the threat is
             // reported as handled and a reboot advised; otherwise it is ThreatsFound.
-            if (foundThreats1)
+            if (foundThreats)
             {
                 if (exitCode == 0)
                 {

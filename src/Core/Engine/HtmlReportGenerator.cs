@@ -501,9 +501,9 @@ namespace PelviMex.Core.Engine
                     }
                     else
                     {
-                        bool innerCritical = string.Equals(f.Severity, "Critical", StringComparison.OrdinalIgnoreCase);
-                        string badgeClass = innerCritical ? "b-red" : "b-amber";
-                        string sevText = innerCritical ? "嚴重" : (string.Equals(f.Severity, "Warning", StringComparison.OrdinalIgnoreCase) ? "警告" : Enc(f.Severity));
+                        bool isCritical = string.Equals(f.Severity, "Critical", StringComparison.OrdinalIgnoreCase);
+                        string badgeClass = isCritical ? "b-red" : "b-amber";
+                        string sevText = isCritical ? "嚴重" : (string.Equals(f.Severity, "Warning", StringComparison.OrdinalIgnoreCase) ? "警告" : Enc(f.Severity));
                         badgeText = "<span class=\"badge " + badgeClass + "\">" + sevText + " × " + f.Count + " 次</span>";
                     }
                     sb.AppendLine("<div class=\"" + cardClass + "\">");

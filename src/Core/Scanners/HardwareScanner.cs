@@ -2032,10 +2032,10 @@ namespace PelviMex.Core.Scanners
         /// </summary>
         public static bool CheckBackgroundAppsOptimizationNeeded()
         {
-            int? v1 = ReadHkcuDword(@"Software\Microsoft\Windows\CurrentVersion\BackgroundAccessApplications", "GlobalUserDisabled");
+            int? globalUserDisabled = ReadHkcuDword(@"Software\Microsoft\Windows\CurrentVersion\BackgroundAccessApplications", "GlobalUserDisabled");
             // Only a value of exactly 1 counts as disabled. A missing value, 0 or any other number
             // reports that tuning is needed.
-            if (v1.HasValue && v1.Value == 1) return false;
+            if (globalUserDisabled.HasValue && globalUserDisabled.Value == 1) return false;
             return true;
         }
 

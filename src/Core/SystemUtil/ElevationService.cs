@@ -507,10 +507,10 @@ namespace PelviMex.Core.SystemUtil
                     return false;
                 }
 
-                string logDir2 = System.IO.Path.GetDirectoryName(logPath);
-                if (string.IsNullOrEmpty(logDir2) ||
+                string logDir = System.IO.Path.GetDirectoryName(logPath);
+                if (string.IsNullOrEmpty(logDir) ||
                     !string.Equals(
-                        logDir2.TrimEnd('\\'),
+                        logDir.TrimEnd('\\'),
                         requestDir.TrimEnd('\\'),
                         StringComparison.OrdinalIgnoreCase))
                 {
@@ -962,25 +962,25 @@ namespace PelviMex.Core.SystemUtil
             }
             else if (string.Equals(request.OperationType, "RestoreSnapshot", StringComparison.OrdinalIgnoreCase))
             {
-                PelviMex.Core.Engine.RestoreExecutionResult queryRestoreResult;
+                PelviMex.Core.Engine.RestoreExecutionResult restoreResult;
                 // "UserOnly" restores only the user part and "SystemOnly" only the system part.
                 // Any other value, including null, restores the whole snapshot.
                 if (string.Equals(request.RestoreScope, "UserOnly", StringComparison.OrdinalIgnoreCase))
                 {
-                    queryRestoreResult = backupSvc.RestoreSnapshotScoped(request.SnapshotFilePath, true, false);
+                    restoreResult = backupSvc.RestoreSnapshotScoped(request.SnapshotFilePath, true, false);
                 }
                 else if (string.Equals(request.RestoreScope, "SystemOnly", StringComparison.OrdinalIgnoreCase))
                 {
-                    queryRestoreResult = backupSvc.RestoreSnapshotScoped(request.SnapshotFilePath, false, true);
+                    restoreResult = backupSvc.RestoreSnapshotScoped(request.SnapshotFilePath, false, true);
                 }
                 else
                 {
-                    queryRestoreResult = backupSvc.RestoreFromSnapshotFile(request.SnapshotFilePath);
+                    restoreResult = backupSvc.RestoreFromSnapshotFile(request.SnapshotFilePath);
                 }
 
-                response.Success = queryRestoreResult.Success;
-                response.Message = queryRestoreResult.Message;
-                response.Logs = queryRestoreResult.Logs;
+                response.Success = restoreResult.Success;
+                response.Message = restoreResult.Message;
+                response.Logs = restoreResult.Logs;
                 return response;
             }
             else if (string.Equals(request.OperationType, "CleanJunk", StringComparison.OrdinalIgnoreCase))

@@ -2102,7 +2102,7 @@ namespace PelviMex.UI.Views
                     headerRow.Children.Add(memPctTb);
 
                     var innerPanel = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
-                    var nameTb = new TextBlock
+                    var rankTb = new TextBlock
                     {
                         Text = $"#{(i + 1)} ",
                         FontFamily = UiHelpers.MainFont,
@@ -2111,7 +2111,7 @@ namespace PelviMex.UI.Views
                         Foreground = UiHelpers.TextMuted,
                         VerticalAlignment = VerticalAlignment.Center
                     };
-                    innerPanel.Children.Add(nameTb);
+                    innerPanel.Children.Add(rankTb);
 
                     var procNameTb = new TextBlock
                     {
