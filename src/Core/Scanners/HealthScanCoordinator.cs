@@ -156,9 +156,7 @@ namespace PelviMex.Core.Scanners
                 });
                 var fTask = Task.Run(() =>
                 {
-                    // The second argument is 50L * 1024 * 1024 = 52,428,800, computed as long
-                    // because of the L suffix.
-                    try { largeFiles = StorageHotspotScanner.ScanLargeUserFiles(8, 50L * 1024 * 1024); }
+                    try { largeFiles = StorageHotspotScanner.ScanLargeUserFiles(8, StorageHotspotScanner.DefaultLargeFileMinBytes); }
                     catch (Exception ex) { largeFileWarnings.Add("大型檔案掃描發生異常已略過：" + ex.Message); }
                 });
                 // Waiting here keeps diskTask alive until both inner tasks end, so the outer
