@@ -318,7 +318,7 @@ namespace PelviMex.UI
             Closing += OnMainWindowClosing;
             // The live monitor is stopped on page changes by NavigateTo and restarted on return.
             // Closed stops it for good when the window goes away.
-            Closed += (_, __) => _dashboardView.StopLiveMonitor();  // 視窗永久關閉時才停止監控（NavigateTo 切換頁面保持執行中）
+            Closed += (_, __) => _dashboardView.StopLiveMonitor();
         }
 
         /// <summary>

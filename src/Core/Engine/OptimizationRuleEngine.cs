@@ -409,8 +409,7 @@ namespace PelviMex.Core.Engine
                     DefaultSelected = true,
                     IsSelected = true,
                     Actions = fixActions
-                }
-            ;
+                };
             items.Add(item);
         }
 
@@ -474,8 +473,7 @@ namespace PelviMex.Core.Engine
                     DefaultSelected = true,
                     IsSelected = true,
                     Actions = fixActions
-                }
-            ;
+                };
             items.Add(item);
         }
 
